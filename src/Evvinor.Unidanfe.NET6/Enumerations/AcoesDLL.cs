@@ -1,0 +1,14 @@
+namespace Evvinor.Unidanfe.Enumerations
+{
+    public enum AcoesDLL
+    {
+        Dfe,
+        Configurar,
+        Emails,
+        Licencas,
+        Envia_Email,
+        EmailExt,
+        InfoContasEmail,
+        ContaEmail
+    }
+}

@@ -1,0 +1,8 @@
+namespace Evvinor.Unidanfe.Enumerations
+{
+    public enum IgnorarEmailXML
+    {
+        Nao,
+        Sim
+    }
+}

@@ -1,0 +1,8 @@
+namespace Evvinor.Unidanfe.Enumerations
+{
+    public enum SaidaErros
+    {
+        Tela,
+        Arquivo
+    }
+}
