@@ -136,9 +136,10 @@ namespace Evvinor.Unidanfe
 
         private static bool IsConsoleMonitorRunning(string pastaTemp)
         {
+            Mutex mutex = null;
             try
             {
-                using var mutex = Mutex.OpenExisting(GetConsoleMonitorMutexName(pastaTemp));
+                mutex = Mutex.OpenExisting(GetConsoleMonitorMutexName(pastaTemp));
                 if (mutex.WaitOne(0))
                 {
                     mutex.ReleaseMutex();
@@ -153,7 +154,8 @@ namespace Evvinor.Unidanfe
             }
             catch (AbandonedMutexException)
             {
-                // O monitor pode ter encerrado sem liberar a exclusão após terminar a fila.
+                // O monitor pode ter encerrado sem liberar a exclusão após terminar a fila; a espera a passou a esta thread.
+                mutex.ReleaseMutex();
                 return false;
             }
             catch (UnauthorizedAccessException)
@@ -163,6 +165,10 @@ namespace Evvinor.Unidanfe
             catch
             {
                 return false;
+            }
+            finally
+            {
+                mutex?.Dispose();
             }
         }
 
@@ -391,7 +397,7 @@ namespace Evvinor.Unidanfe
                     retorno = ExtractUnidanfeResult(output);
 
                     var exitCode = p.ExitCode;
-                    if (exitCode != 0 && output.Length > 8 && string.IsNullOrWhiteSpace(output.Substring(7)))
+                    if (exitCode != 0 && output.Length > 8 && !string.IsNullOrWhiteSpace(output.Substring(7)))
                     {
                         throw new Exceptions.UnidanfeException($"{output}{Environment.NewLine}ErrorCode:{exitCode}");
                     }

@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using Evvinor.Unidanfe.Configurations;
 using Evvinor.Unidanfe.Exceptions;
 using Xunit;
@@ -54,6 +57,20 @@ namespace Evvinor.Unidanfe.Tests
         }
 
         [Fact]
+        public void ExecuteComMutexDoMonitorAbandonadoIniciaNovoMonitor()
+        {
+            var nome = (string)typeof(UnidanfeServices).GetMethod("GetConsoleMonitorMutexName", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { PastaTemp });
+            using var mutex = new Mutex(false, nome);
+            var monitorEncerrado = new Thread(() => mutex.WaitOne());
+            monitorEncerrado.Start();
+            monitorEncerrado.Join();
+
+            var execucao = Task.Run(() => UnidanfeServices.Execute(new UnidanfeConfiguration { Arquivo = "<NFe/>", PastaConfiguracao = pasta }));
+
+            Assert.True(execucao.Wait(TimeSpan.FromSeconds(30)));
+        }
+
+        [Fact]
         public void ManutencaoContaEmailIncluiEAtualizaAsContasDeGetEmailAccounts()
         {
             var primeira = $"vendas-{Guid.NewGuid():N}";
@@ -65,9 +82,11 @@ namespace Evvinor.Unidanfe.Tests
             UnidanfeServices.ManutencaoContaEmail(Conta(segunda, "smtp.exemplo.com.br"));
             UnidanfeServices.ManutencaoContaEmail(Conta(primeira, "smtp.novo.com.br"));
             var contas = UnidanfeServices.GetEmailAccounts();
+            var erro = Assert.Throws<UnidanfeException>(() => UnidanfeServices.ManutencaoContaEmail(new UnidanfeConfiguration { Email = "sem-conta@exemplo.com.br" }));
 
             Assert.Equal("smtp.novo.com.br", Assert.Single(contas, c => c.Conta == primeira).ServidorSMTP);
             Assert.Equal($"{segunda}@exemplo.com.br", Assert.Single(contas, c => c.Conta == segunda).Email);
+            Assert.Contains("Conta de e-mail (SmtpConta) não informada.", erro.Message);
         }
 
         [Fact]
