@@ -154,7 +154,7 @@ namespace Evvinor.Unidanfe
             }
             catch (AbandonedMutexException)
             {
-                // O monitor pode ter encerrado sem liberar a exclusão após terminar a fila; a espera a passou a esta thread.
+                // O monitor pode ter encerrado sem liberar a exclusão após terminar a fila.
                 mutex.ReleaseMutex();
                 return false;
             }
