@@ -45,8 +45,7 @@ namespace Evvinor.Unidanfe
                     return null;
                 }
 
-                var firstOrDefault = splitName.FirstOrDefault();
-                var assemblyName = $"{firstOrDefault}.dll";
+                var assemblyName = $"{splitName.FirstOrDefault()}.dll";
                 var assemblyPastaRelatorios = Path.Combine(AppDomain.CurrentDomain.RelativeSearchPath ?? "", assemblyName);
                 var assembly = AssemblyResolve(assemblyPastaRelatorios);
 
