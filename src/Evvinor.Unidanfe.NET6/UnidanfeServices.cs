@@ -561,7 +561,7 @@ namespace Evvinor.Unidanfe
 
             Execute(configuration, AcoesDLL.InfoContasEmail, out var result);
 
-            Shared.Model.Information.Info informacoes = result?.ToString() ?? (Shared.Model.Information.Info)"";
+            Shared.Model.Information.Info informacoes = result?.ToString() ?? "";
 
             return informacoes?.ContasEmail;
         }
