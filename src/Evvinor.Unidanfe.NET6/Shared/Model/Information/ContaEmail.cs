@@ -16,7 +16,7 @@ namespace Evvinor.Unidanfe.Shared.Model.Information
         public bool AutenticarSMTP
         {
             get { return this.AutenticarSMTPField == 1; }
-            set { this.AutenticarSMTPField = value == true ? 1 : 0; }
+            set { this.AutenticarSMTPField = value ? 1 : 0; }
         }
 
         [XmlElement(ElementName = "autenticarSMTP")]
